@@ -1,4 +1,4 @@
-using DorteTo.Core;
+using DorteTo.Word;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 

@@ -1,4 +1,4 @@
-using DorteTo.Core;
+using DorteTo.Word;
 using System.IO;
 using System.Text.Json;
 

@@ -1,4 +1,4 @@
-using DorteTo.Core;
+using DorteTo.Word;
 
 namespace DorteTo.Word.Companion;
 

@@ -195,6 +195,5 @@ namespace DorteTo.Word.Host {
     }
   }
 
-  internal sealed class ManagedField { internal object Field; internal Citation Citation; internal int Position; internal int Story; }
-  internal sealed class EditSession { internal object Document, Target; internal string Fingerprint; internal Dictionary<string, string> FingerprintParts; internal DocumentView View; internal List<ManagedField> Fields; }
+  internal sealed class ManagedField { internal dynamic Field; internal Citation Citation; internal int Position; internal int Story; }
 }

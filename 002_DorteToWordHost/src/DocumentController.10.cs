@@ -3,7 +3,7 @@ using System.Text;
 using System.Xml;
 
 namespace DorteTo.Word.Host {
-    internal sealed class DocumentController {
+    internal sealed partial class DocumentController {
         private static bool SaveOptions(
             dynamic document,
             DocumentOptions options,

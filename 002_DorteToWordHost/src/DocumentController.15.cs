@@ -1,7 +1,7 @@
 using System;
 
 namespace DorteTo.Word.Host {
-    internal sealed class DocumentController {
+    internal sealed partial class DocumentController {
         /// <summary>
         /// Returns the one managed bibliography field, or null when the document has none; throws
         /// when two or more are found.

@@ -7,7 +7,7 @@ namespace DorteTo.Word.Host
 {
     internal sealed partial class DocumentController
     {
-        private readonly object application;
+        private readonly dynamic application;
         private readonly Dictionary<string, EditSession> sessions = new Dictionary<string, EditSession>();
         private readonly Dictionary<string, HostResponse> completed = new Dictionary<string, HostResponse>();
         private readonly Dictionary<string, string> completedHashes = new Dictionary<string, string>();
