@@ -23,8 +23,8 @@ namespace DorteTo.Word.Host
                 return;
             }
             BibliographyLayout layout = options.Layout;
-            // The heading is its own bold paragraph, as the companion's preview shows it; each
-            // entry follows in a paragraph of its own.
+            // The heading is its own bold paragraph without indent, as the companion's preview shows
+            // it; each entry follows in a paragraph of its own.
             var runs = new List<RichRun>();
             if (layout.Heading.Length > 0)
             {
@@ -59,7 +59,7 @@ namespace DorteTo.Word.Host
             bool heading = layout.Heading.Length > 0;
             foreach (dynamic paragraph in result.Paragraphs)
             {
-                if (heading) { heading = false; continue; }
+                if (heading) { heading = false; paragraph.Format.LeftIndent = 0; paragraph.Format.FirstLineIndent = 0; continue; }
                 dynamic format = paragraph.Format;
                 format.SpaceAfter = spaceAfter;
                 format.LeftIndent = indent;
