@@ -70,9 +70,10 @@ function importText({ text, extension }) {
     if (typeof record.type !== 'string' || !record.type) return found.warnings.push(`${label} was skipped: it has no type.`);
     if (typeof record.title !== 'string' || !record.title.trim()) return found.warnings.push(`${label} was skipped: it has no title.`);
     let id = record.id === undefined || record.id === null ? '' : String(record.id);
-    if (!ID.test(id) || used.has(id)) {
+    if (!ID.test(id)) {
       // A broken id keeps its usable characters; a missing one comes from the record's content,
-      // so importing the same file again gives the same ids.
+      // so importing the same file again gives the same ids. A valid id used twice stays, so the
+      // library can skip the repeat.
       const base = id.replace(/[^A-Za-z0-9._-]+/g, '_').replace(/^[^A-Za-z0-9]+/, '').slice(0, 150)
         || 'ref_' + crypto.createHash('sha256').update(JSON.stringify(record)).digest('hex').slice(0, 16);
       id = base;

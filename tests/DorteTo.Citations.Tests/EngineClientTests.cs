@@ -52,9 +52,9 @@ public class EngineClientTests
         var json = await engine.ImportAsync("[{\"id\":\"kept\",\"type\":\"book\",\"title\":\"T\",\"note\":\"x\"},{\"id\":\"kept\",\"type\":\"book\",\"title\":\"T2\"},{\"id\":\"-bad id\",\"type\":\"book\",\"title\":\"T3\"},{\"type\":\"book\",\"title\":\"T4\"},7]", ".json");
         Assert.Equal("{\"id\":\"kept\",\"type\":\"book\",\"title\":\"T\",\"note\":\"x\"}", System.Text.Json.JsonSerializer.Serialize(json.Records[0]));
         var ids = json.Records.Select(data => data["id"]!.ToString()!).ToList();
-        Assert.Equal(new[] { "kept", "kept-2", "bad_id" }, ids.Take(3));
+        Assert.Equal(new[] { "kept", "kept", "bad_id" }, ids.Take(3));
         Assert.All(ids, id => Assert.Matches(IdRule, id));
-        Assert.Equal(4, ids.Distinct().Count());
+        Assert.Equal(3, ids.Distinct().Count());
         Assert.Contains("not a CSL-JSON object", Assert.Single(json.Warnings));
 
         var single = await engine.ImportAsync("{\"id\":\"one\",\"type\":\"book\",\"title\":\"T\"}", ".json");
