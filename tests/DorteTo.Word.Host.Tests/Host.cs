@@ -17,6 +17,10 @@ namespace DorteTo.Word.Host.Tests
         internal readonly Document Doc;
         Array custom = new object[0];
 
+        // The add-in's logs go to LocalApplicationData (XDG_DATA_HOME here): a folder of the test
+        // run's own, never the real user's.
+        static Host() { Environment.SetEnvironmentVariable("XDG_DATA_HOME", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "dorteto-host-tests-" + Guid.NewGuid().ToString("N"))); }
+
         internal Host(string text = "First point. Second point.")
         {
             Doc = App.Documents.Add();

@@ -11,7 +11,8 @@ namespace DorteTo.Word.Host.Tests
         [Fact]
         public void EveryCallbackTheRibbonNamesIsAPublicMethodWithWordsParameters()
         {
-            XDocument ribbon = XDocument.Parse(new AddIn().GetCustomUI("Microsoft.Word.Document"));
+            XDocument ribbon;
+            using (var host = new Host()) ribbon = XDocument.Parse(host.AddIn.GetCustomUI("Microsoft.Word.Document"));
             var callbacks = ribbon.Descendants().SelectMany(element => element.Attributes())
                 .Where(attribute => attribute.Name.LocalName == "onLoad" || attribute.Name.LocalName == "onAction" || attribute.Name.LocalName == "getVisible")
                 .Select(attribute => new { Kind = attribute.Name.LocalName, Name = attribute.Value }).Distinct().ToList();
