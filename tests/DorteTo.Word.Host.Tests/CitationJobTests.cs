@@ -7,8 +7,6 @@ namespace DorteTo.Word.Host.Tests
 {
     public class CitationJobTests
     {
-        static readonly string[] Smith = { "Smith, J. (2020). Stand-ins." };
-
         [Fact]
         public void FirstCitationWritesTheBibliographyAtTheEndWhoseOptionsANewBeginReads()
         {
@@ -18,7 +16,7 @@ namespace DorteTo.Word.Host.Tests
                 DocumentOptions options = Host.Options();
                 options.Layout.FontName = "Georgia";
                 options.Layout.SpaceAfter = 6;
-                word.Ok(Host.Commit(view, view.NewCitationId, options, Smith, (Host.Cite(view.NewCitationId), " (Smith, 2020)")));
+                word.Ok(Host.Commit(view, view.NewCitationId, options, Host.Smith, (Host.Cite(view.NewCitationId), " (Smith, 2020)")));
 
                 Assert.Equal("First point (Smith, 2020). Second point.\rReferences\rSmith, J. (2020). Stand-ins.\r", word.Doc.Content.Text);
                 Field bibliography = word.Doc.Content.Fields.Item(2);
@@ -78,20 +76,20 @@ namespace DorteTo.Word.Host.Tests
         {
             using (var word = new Host())
             {
-                string id = word.InsertCitation(11, Smith);
+                string id = word.InsertCitation(11, Host.Smith);
                 Field bibliography = word.Doc.Content.Fields.Item(2);
                 // The user's own spacing shows whether a commit rewrote the bibliography.
                 bibliography.Result.Paragraphs.Last.Format.SpaceAfter = 30;
 
                 DocumentView view = word.Begin(12);
                 Assert.Equal(id, view.EditingId);
-                word.Ok(Host.Commit(view, id, Host.Options(), Smith, (view.Citations[0], " (Smith, 2020, p. 3)")));
+                word.Ok(Host.Commit(view, id, Host.Options(), Host.Smith, (view.Citations[0], " (Smith, 2020, p. 3)")));
                 Assert.StartsWith("First point (Smith, 2020, p. 3). Second", word.Doc.Content.Text);
                 Assert.Equal(30, bibliography.Result.Paragraphs.Last.Format.SpaceAfter);
 
                 view = word.Begin(12);
-                word.Ok(Host.Commit(view, id, Host.Options(), new[] { Smith[0], "Smith, J. (2021). More." }, (view.Citations[0], " (Smith, 2020, p. 3)")));
-                Assert.EndsWith("References\r" + Smith[0] + "\rSmith, J. (2021). More.\r", word.Doc.Content.Text);
+                word.Ok(Host.Commit(view, id, Host.Options(), new[] { Host.Smith[0], "Smith, J. (2021). More." }, (view.Citations[0], " (Smith, 2020, p. 3)")));
+                Assert.EndsWith("References\r" + Host.Smith[0] + "\rSmith, J. (2021). More.\r", word.Doc.Content.Text);
                 var paragraphs = bibliography.Result.Paragraphs.Cast<Paragraph>().Select(paragraph => paragraph.Format).ToList();
                 // Rewritten paragraphs take the last one's format: the heading is set back to no indent.
                 Assert.Equal(new[] { 0, 0, 36, 0, 36, 0.0 }, new[] { paragraphs[0].LeftIndent, paragraphs[0].FirstLineIndent, paragraphs[1].LeftIndent, paragraphs[1].SpaceAfter, paragraphs[2].LeftIndent, paragraphs[2].SpaceAfter });
@@ -111,7 +109,7 @@ namespace DorteTo.Word.Host.Tests
         {
             using (var word = new Host())
             {
-                word.InsertCitation(11, Smith);
+                word.InsertCitation(11, Host.Smith);
                 DocumentView view = word.Begin(0);
                 DocumentOptions options = Host.Options("Works cited");
                 HostRequest request = Host.Commit(view, "", options, new[] { "Other, A. (2021)." }, (view.Citations[0], " (Smith, 2020)"));
@@ -119,7 +117,7 @@ namespace DorteTo.Word.Host.Tests
                 word.Ok(request);
                 Field bibliography = word.Doc.Content.Fields.Item(2);
                 Assert.EndsWith(" OPTIONS " + FieldCodec.EncodeOptions(options) + " ", bibliography.Code.Text);
-                Assert.Equal("References\r" + Smith[0], bibliography.Result.Text);
+                Assert.Equal("References\r" + Host.Smith[0], bibliography.Result.Text);
             }
         }
 
@@ -129,7 +127,7 @@ namespace DorteTo.Word.Host.Tests
             using (var word = new Host())
             {
                 DocumentView view = word.Begin(11);
-                HostRequest request = Host.Commit(view, view.NewCitationId, Host.Options(), Smith, (Host.Cite(view.NewCitationId), " (Smith, 2020)"));
+                HostRequest request = Host.Commit(view, view.NewCitationId, Host.Options(), Host.Smith, (Host.Cite(view.NewCitationId), " (Smith, 2020)"));
                 string json = FieldCodec.Json().Serialize(request);
                 string message = word.Ok(json).Message;
                 Assert.Equal(message, word.Ok(json).Message);
@@ -139,7 +137,7 @@ namespace DorteTo.Word.Host.Tests
 
                 view = word.Begin(0);
                 word.Doc.Range(0, 0).Text = "Edited. ";
-                Assert.Contains("changed while this window was open", word.Error(Host.Commit(view, "", Host.Options(), Smith, (view.Citations[0], " (Smith, 2020)"))));
+                Assert.Contains("changed while this window was open", word.Error(Host.Commit(view, "", Host.Options(), Host.Smith, (view.Citations[0], " (Smith, 2020)"))));
             }
         }
 
@@ -153,7 +151,7 @@ namespace DorteTo.Word.Host.Tests
                 {
                     DocumentOptions options = Host.Options();
                     change(options);
-                    return Host.Commit(view, view.NewCitationId, options, Smith, (Host.Cite(view.NewCitationId), " (Smith, 2020)"));
+                    return Host.Commit(view, view.NewCitationId, options, Host.Smith, (Host.Cite(view.NewCitationId), " (Smith, 2020)"));
                 }
                 foreach (System.Action<BibliographyLayout> bad in new System.Action<BibliographyLayout>[] {
                     layout => layout.FontSize = 5, layout => layout.FontSize = 145, layout => layout.LineSpacing = 0.5, layout => layout.LineSpacing = 3.5,

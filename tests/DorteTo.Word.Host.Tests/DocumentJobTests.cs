@@ -9,8 +9,6 @@ namespace DorteTo.Word.Host.Tests
 {
     public class DocumentJobTests
     {
-        static readonly string[] Smith = { "Smith, J. (2020). Stand-ins." };
-
         [Fact]
         public void ReadingListIsANewDocumentHoldingOnlyTheBibliographyAndItsOptions()
         {
@@ -19,11 +17,11 @@ namespace DorteTo.Word.Host.Tests
                 DocumentView view = word.Begin(0);
                 DocumentOptions options = Host.Options("Reading list");
                 options.BibliographySources.Add(new Dictionary<string, object> { ["id"] = "smith2020", ["title"] = "Stand-ins" });
-                word.Ok(new HostRequest { Command = "readingList", SessionId = view.SessionId, Options = options, Plan = { Bibliography = { Host.Entry(Smith[0]) } } });
+                word.Ok(new HostRequest { Command = "readingList", SessionId = view.SessionId, Options = options, Plan = { Bibliography = { Host.Entry(Host.Smith[0]) } } });
 
                 Document list = word.App.ActiveDocument;
                 Assert.NotSame(word.Doc, list);
-                Assert.Equal("Reading list\r" + Smith[0] + "\r", list.Content.Text);
+                Assert.Equal("Reading list\r" + Host.Smith[0] + "\r", list.Content.Text);
                 Assert.Equal(1, list.Content.Fields.Count);
                 Assert.Equal("First point. Second point.\r", word.Doc.Content.Text);
                 DocumentView listView = word.Begin(0);
@@ -37,10 +35,10 @@ namespace DorteTo.Word.Host.Tests
         {
             using (var word = new Host())
             {
-                word.InsertCitation(11, Smith);
+                word.InsertCitation(11, Host.Smith);
                 DocumentView view = word.Begin(0);
                 Assert.Contains("moved", word.Ok(new HostRequest { Command = "move", SessionId = view.SessionId }).Message);
-                Assert.Equal("References\r" + Smith[0] + "First point (Smith, 2020). Second point.\r\r", word.Doc.Content.Text);
+                Assert.Equal("References\r" + Host.Smith[0] + "First point (Smith, 2020). Second point.\r\r", word.Doc.Content.Text);
                 Assert.True(FieldCodec.IsBibliography(word.Doc.Content.Fields.Item(1).Code.Text));
 
                 view = word.Begin(0);
@@ -56,7 +54,7 @@ namespace DorteTo.Word.Host.Tests
             {
                 using (var word = new Host())
                 {
-                    word.InsertCitation(11, Smith);
+                    word.InsertCitation(11, Host.Smith);
                     DocumentView view = word.Begin(0);
                     word.Ok(new HostRequest { Command = "export", SessionId = view.SessionId, OutputPath = path });
                     Assert.Same(word.Doc, word.App.ActiveDocument);
@@ -80,7 +78,7 @@ namespace DorteTo.Word.Host.Tests
         {
             using (var word = new Host())
             {
-                string id = word.InsertCitation(11, Smith);
+                string id = word.InsertCitation(11, Host.Smith);
                 DocumentView view = word.Begin(0);
                 DocumentView there = word.Ok(new HostRequest { Command = "navigate", SessionId = view.SessionId, EditId = id }).Document;
                 Assert.Equal(id, there.EditingId);

@@ -16,6 +16,8 @@ namespace DorteTo.Word.Host.Tests
         internal readonly AddIn AddIn = new AddIn();
         internal readonly Document Doc;
         Array custom = new object[0];
+        /// <summary>The bibliography the tests' citations render.</summary>
+        internal static readonly string[] Smith = { "Smith, J. (2020). Stand-ins." };
 
         // The add-in's logs go to LocalApplicationData (XDG_DATA_HOME here): a folder of the test
         // run's own, never the real user's.
