@@ -14,6 +14,7 @@ internal static class DialogLayout
     {
         window.Style = (Style)window.FindResource(typeof(Window));
         window.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        window.MaxHeight = Math.Max(window.MinHeight, SystemParameters.WorkArea.Height - 24);
         var panel = new DockPanel { Margin = new Thickness(20) };
         var header = new StackPanel { Margin = new Thickness(0, 0, 0, 18) };
         header.Children.Add(new TextBlock { Text = heading, FontSize = 18, FontWeight = FontWeights.SemiBold });

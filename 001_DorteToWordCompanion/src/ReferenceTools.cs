@@ -30,7 +30,7 @@ internal static partial class ReferenceTools
     /// dictionaries; values come back as JsonElement rather than their original types.
     /// </summary>
     public static Dictionary<string, object> Clone(Dictionary<string, object> source) =>
-        JsonSerializer.Deserialize<Dictionary<string, object>>(JsonSerializer.Serialize(source))!;
+        JsonSerializer.Deserialize<Dictionary<string, object>>(JsonSerializer.Serialize(source, new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }))!;
 
     /// <summary>
     /// Every citation item and bibliography entry with this id gets the same new dictionary, and

@@ -38,7 +38,7 @@ namespace DorteTo.Word.Host {
         // The process id plus a random GUID gives each Word instance and each connection a
         // distinct pipe name.
         pipeName = "DorteToWord-" + Process.GetCurrentProcess().Id + "-" + Guid.NewGuid().ToString("N");
-        pipe = new PipeServer(pipeName, Dispatch);
+        pipe = new PipeServer(pipeName, ExecuteJson);
         ((dynamic)addInInst).Object = this;
         Trace("Connected");
       } catch (Exception error) {

@@ -113,11 +113,13 @@ public class LibraryServiceTests
         var view = new DocumentView
         {
             Citations = { new Citation { Items = { new CitationItem { Source = new() { ["id"] = "doc-cited", ["type"] = "book", ["title"] = "Cited" } } } } },
-            Options = { BibliographySources = { new() { ["id"] = "doc-listed", ["type"] = "report", ["title"] = "Listed only" } } }
+            Options = { BibliographySources = { new() { ["id"] = "doc-listed", ["type"] = "report", ["title"] = "Listed only",
+                ["author"] = new[] { new Dictionary<string, object> { ["family"] = "Müller" } } } } }
         };
         using var engine = new EngineClient();
         using var library = new LibraryService(engine);
         await library.LoadAsync();
+        Assert.Contains("müller", ReferenceTools.DocumentRecords(view).Single(record => record.Id == "doc-listed").SearchText);
 
         foreach (var record in ReferenceTools.DocumentRecords(view))
             await library.SaveReferenceAsync(record);
