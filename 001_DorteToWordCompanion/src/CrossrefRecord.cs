@@ -1,5 +1,4 @@
 using System.Text.Json;
-using System.Text.RegularExpressions;
 
 namespace DorteTo.Word.Companion;
 
@@ -7,13 +6,12 @@ namespace DorteTo.Word.Companion;
 /// One Crossref work (the message of /works/{doi}, or an item of /works?query.bibliographic=) as a
 /// CSL-JSON record for the engine to normalise.
 /// </summary>
-internal static partial class CrossrefRecord
+internal static class CrossrefRecord
 {
     /// <summary>
     /// Null for a work without a title. Crossref's title and container-title are arrays, of which
     /// the first element is taken; an author with only a name (an organisation) becomes a literal.
-    /// The id is the lower-cased DOI with every character outside the engine's id rule
-    /// (^[A-Za-z0-9][A-Za-z0-9._-]{0,159}$) replaced by "_", cut to 160 characters.
+    /// The id is the lower-cased DOI; the engine rewrites it to its id rule on import.
     /// </summary>
     public static Dictionary<string,object?>? FromJson(JsonElement work)
     {
@@ -21,7 +19,7 @@ internal static partial class CrossrefRecord
         if(title.Length==0)return null;
         var record=new Dictionary<string,object?>{["type"]=Type(Text(work,"type")),["title"]=title};
         var doi=Text(work,"DOI");
-        if(doi.Length>0){var id=OutsideId().Replace(doi.ToLowerInvariant(),"_");record["id"]=id[..Math.Min(id.Length,160)];}
+        if(doi.Length>0)record["id"]=doi.ToLowerInvariant();
         Add("container-title",First(work,"container-title"));
         foreach(var key in new[]{"volume","issue","page","publisher","DOI","URL"})Add(key,Text(work,key));
         if(work.TryGetProperty("author",out var authors)&&authors.ValueKind==JsonValueKind.Array)
@@ -64,6 +62,4 @@ internal static partial class CrossrefRecord
     private static string Text(JsonElement value,string key)=>value.TryGetProperty(key,out var text)&&text.ValueKind==JsonValueKind.String?text.GetString()!.Trim():"";
 
     private static string First(JsonElement value,string key)=>value.TryGetProperty(key,out var list)&&list.ValueKind==JsonValueKind.Array&&list.GetArrayLength()>0&&list[0].ValueKind==JsonValueKind.String?list[0].GetString()!.Trim():"";
-
-    [GeneratedRegex("[^a-z0-9._-]")] private static partial Regex OutsideId();
 }

@@ -4,7 +4,7 @@
 //   GET /works?rows=N&query.bibliographic=WORDS      `message.items`: at most N works whose title,
 //                                                    authors or container hold any of the words,
 //                                                    most words matched first
-// Start: node stubs/crossref/server.js [PORT]  (or CROSSREF_STUB_PORT; 0 or none = any free port).
+// Start: node stubs/crossref/server.js [PORT]  (0 or none = any free port).
 // It listens on 127.0.0.1 and prints the port on its first line of output.
 'use strict';
 const http = require('http');
@@ -12,7 +12,7 @@ const fs = require('fs');
 const path = require('path');
 
 const works = JSON.parse(fs.readFileSync(path.join(__dirname, 'works.json'), 'utf8')).works;
-const port = Number(process.argv[2] || process.env.CROSSREF_STUB_PORT || 0);
+const port = Number(process.argv[2] || 0);
 
 function words(text) {
   return text.toLowerCase().split(/[^\p{L}\p{N}]+/u).filter(Boolean);
@@ -28,30 +28,26 @@ function send(response, status, type, body) {
   response.end(body);
 }
 
-function json(response, messageType, message) {
-  send(response, 200, 'application/json', JSON.stringify({ status: 'ok', 'message-type': messageType, 'message-version': '1.0.0', message }));
+function json(response, message) {
+  send(response, 200, 'application/json', JSON.stringify({ message }));
 }
 
 const server = http.createServer((request, response) => {
   const url = new URL(request.url, 'http://127.0.0.1');
   const single = /^\/works\/(.+)$/.exec(url.pathname);
-  if (request.method !== 'GET') return send(response, 405, 'text/plain', 'Method not allowed.');
   if (single) {
     const doi = decodeURIComponent(single[1]).toLowerCase();
     const work = works.find(item => item.DOI.toLowerCase() === doi);
-    return work ? json(response, 'work', work) : send(response, 404, 'text/plain', 'Resource not found.');
+    return work ? json(response, work) : send(response, 404, 'text/plain', 'Resource not found.');
   }
   if (url.pathname !== '/works') return send(response, 404, 'text/plain', 'Resource not found.');
   const terms = words(url.searchParams.get('query.bibliographic') || '');
   const rows = Number(url.searchParams.get('rows') || 20);
   const items = works
-    .map(work => { const found = searchable(work); return { ...work, score: terms.filter(term => found.has(term)).length }; })
-    .filter(work => work.score > 0)
+    .map(work => { const found = searchable(work); return { work, score: terms.filter(term => found.has(term)).length }; })
+    .filter(item => item.score > 0)
     .sort((a, b) => b.score - a.score);
-  json(response, 'work-list', {
-    facets: {}, 'total-results': items.length, items: items.slice(0, rows), 'items-per-page': rows,
-    query: { 'start-index': 0, 'search-terms': url.searchParams.get('query.bibliographic') }
-  });
+  json(response, { items: items.slice(0, rows).map(item => item.work) });
 });
 
 server.listen(port, '127.0.0.1', () => console.log(server.address().port));
