@@ -1,6 +1,7 @@
 // Stand-in of the part of Microsoft Word's object model that the DorteTo add-in calls, written from
 // the add-in's calls and Microsoft's documented behaviour. It is not Word and there is no COM here:
-// the add-in binds to these public members through `dynamic`.
+// the add-in binds to these public members through `dynamic`. Members take only the arguments the
+// add-in and the example pass.
 //
 // Model: each story (main text 1, footnotes 2, endnotes 3) is a list of characters with their
 // formatting. A field is the characters 0x13 code 0x14 result 0x15; a note's reference mark is 0x02
@@ -21,7 +22,7 @@ namespace WordStandIn
         internal Document active;
         public Application() { Documents = new Documents(this); }
         public Documents Documents { get; }
-        public Document ActiveDocument => active ?? throw new InvalidOperationException("This command is not available because no document is open.");
+        public Document ActiveDocument => active;
         public Selection Selection => new Selection(ActiveDocument);
         public string Build => "16.0";
         public bool ScreenUpdating { get; set; } = true;
@@ -38,7 +39,7 @@ namespace WordStandIn
     {
         internal bool recording;
         internal int epoch;
-        public void StartCustomRecord(string Name = "") { if (!recording) { recording = true; epoch++; } }
+        public void StartCustomRecord(string Name) { recording = true; epoch++; }
         public void EndCustomRecord() { recording = false; }
     }
 
@@ -67,7 +68,7 @@ namespace WordStandIn
         public Document Open(string FileName, bool ConfirmConversions = false, bool ReadOnly = false, bool AddToRecentFiles = false)
         {
             string path = Path.GetFullPath(FileName);
-            var document = new Document(application, Path.GetFileName(path), path) { ReadOnly = ReadOnly };
+            var document = new Document(application, Path.GetFileName(path), path);
             Package.Load(document, path);
             return Show(document);
         }
@@ -101,7 +102,7 @@ namespace WordStandIn
 
         public string Name { get; private set; }
         public string FullName { get; private set; }
-        public bool ReadOnly { get; internal set; }
+        public bool ReadOnly => false;
         public int ProtectionType => -1;
         public bool TrackRevisions => false;
         public Counted Revisions => new Counted(0);
@@ -116,29 +117,25 @@ namespace WordStandIn
         public Range Range(int Start, int End) => new Range(main, Start, End);
         public void Activate() { application.active = this; }
 
-        public bool Undo(int Times = 1)
+        /// <summary>The add-in undoes one step (Times 1), after a change of its own.</summary>
+        public bool Undo(int Times)
         {
-            if (undo.Count == 0) return false;
-            for (int i = 0; i < Times && undo.Count > 0; i++)
-            {
-                var snapshot = undo.Pop();
-                for (int s = 0; s < stories.Length; s++) stories[s].Restore(snapshot.Item1[s]);
-                foreach (var lockState in snapshot.Item2) lockState.Key.Locked = lockState.Value;
-            }
+            var snapshot = undo.Pop();
+            for (int s = 0; s < stories.Length; s++) stories[s].Restore(snapshot.Item1[s]);
+            foreach (var lockState in snapshot.Item2) lockState.Key.Locked = lockState.Value;
             return true;
         }
 
-        /// <summary>Closes without saving: the add-in passes wdDoNotSaveChanges (0).</summary>
-        public void Close(int SaveChanges = 0)
+        /// <summary>Closes the active document without saving: the add-in passes wdDoNotSaveChanges (0).</summary>
+        public void Close(int SaveChanges)
         {
-            if (SaveChanges != 0) throw new NotSupportedException("The stand-in closes without saving (wdDoNotSaveChanges, 0) only.");
             application.documents.Remove(this);
-            if (application.active == this) application.active = application.documents.LastOrDefault();
+            application.active = application.documents.LastOrDefault();
         }
 
-        public void SaveAs2(string FileName, int FileFormat = 12)
+        /// <summary>Saves as wdFormatXMLDocument: the add-in and the example pass 12.</summary>
+        public void SaveAs2(string FileName, int FileFormat)
         {
-            if (FileFormat != 12) throw new NotSupportedException("The stand-in saves wdFormatXMLDocument (12) only.");
             string path = Path.GetFullPath(FileName);
             Package.Save(this, path);
             FullName = path;
@@ -367,7 +364,7 @@ namespace WordStandIn
         public string Text
         {
             get => story.TextOf(start, end);
-            set { int from = start; var chars = story.Make(value ?? "", start, end); story.Replace(start, end, chars); start = from; end = from + chars.Count; }
+            set { int from = start; var chars = story.Make(value, start, end); story.Replace(start, end, chars); start = from; end = from + chars.Count; }
         }
 
         /// <summary>Reading gives this range's text with its formatting; setting puts a copy of another range's here.</summary>
@@ -388,27 +385,14 @@ namespace WordStandIn
         public void SetRange(int Start, int End) { start = Math.Max(0, Math.Min(Start, story.Length)); end = Math.Max(start, Math.Min(End, story.Length)); }
 
         /// <summary>wdCollapseStart is 1, wdCollapseEnd 0.</summary>
-        public void Collapse(int Direction = 1) { if (Direction == 0) start = end; else end = start; }
+        public void Collapse(int Direction) { if (Direction == 0) start = end; else end = start; }
 
-        /// <summary>Collapses (to the end when moving forward) and moves by Count characters (wdCharacter, 1).</summary>
-        public int Move(int Unit = 1, int Count = 1)
-        {
-            if (Unit != 1) throw new NotSupportedException("The stand-in moves by characters (wdCharacter) only.");
-            Collapse(Count > 0 ? 0 : 1);
-            int to = Math.Max(0, Math.Min(story.Length, start + Count));
-            int moved = to - start;
-            start = end = to;
-            return moved;
-        }
+        /// <summary>Collapses to the end and moves forward Count characters: the add-in passes wdCharacter (1) and 1.</summary>
+        public void Move(int Unit, int Count) { start = end = Math.Min(story.Length, end + Count); }
 
         public void Select() { story.Document.selection = Duplicate; }
 
-        public int Delete()
-        {
-            int count = end - start;
-            story.Replace(start, end, new List<Ch>());
-            return count;
-        }
+        public void Delete() { story.Replace(start, end, new List<Ch>()); }
 
         /// <summary>Adds a paragraph mark after the range, which then includes it.</summary>
         public void InsertParagraphAfter()
@@ -418,14 +402,8 @@ namespace WordStandIn
             start = from; end = at + 1;
         }
 
-        public string WordOpenXML
-        {
-            get
-            {
-                if (story.Type != 1 || start != 0 || end != story.Length) throw new NotSupportedException("The stand-in gives WordOpenXML for the whole main text only.");
-                return Package.Flat(story.Document);
-            }
-        }
+        /// <summary>The add-in reads it from Document.Content, the whole main text: the whole document.</summary>
+        public string WordOpenXML => Package.Flat(story.Document);
     }
 
     public sealed class Fields : IEnumerable
@@ -438,17 +416,15 @@ namespace WordStandIn
         public IEnumerator GetEnumerator() => List.GetEnumerator();
 
         /// <summary>
-        /// Inserts a field in place of Range. Only wdFieldQuote (35) is known here: its code is
-        /// " QUOTE text " and its result the quoted text.
+        /// Inserts a field in place of Range. The add-in adds wdFieldQuote (35) with a quoted Text
+        /// and PreserveFormatting false: the code is " QUOTE text " and the result Text without its quotes.
         /// </summary>
         public Field Add(object Range, int Type, string Text, bool PreserveFormatting)
         {
-            if (Type != 35) throw new NotSupportedException("The stand-in adds QUOTE fields (wdFieldQuote, 35) only.");
             var at = (WordStandIn.Range)Range;
             Story story = at.story;
-            string code = " QUOTE " + Text + " " + (PreserveFormatting ? "\\* MERGEFORMAT " : "");
-            string quoted = Text.Trim();
-            if (quoted.Length > 1 && quoted[0] == '"' && quoted[quoted.Length - 1] == '"') quoted = quoted.Substring(1, quoted.Length - 2);
+            string code = " QUOTE " + Text + " ";
+            string quoted = Text.Substring(1, Text.Length - 2);
             Fmt format = story.FormatAt(at.start, at.end);
             var tag = new FieldTag();
             var chars = new List<Ch> { new Ch('\u0013', format, tag) };
@@ -471,7 +447,6 @@ namespace WordStandIn
         (int begin, int separator, int end) Locate()
         {
             int begin = story.IndexOf(tag);
-            if (begin < 0) throw new InvalidOperationException("Object has been deleted.");
             int depth = 0, separator = -1;
             for (int i = begin + 1; i < story.Length; i++)
             {
@@ -586,7 +561,6 @@ namespace WordStandIn
         /// <summary>Puts a reference mark after Range in the main text and an empty note at its place in the notes' story.</summary>
         public Note Add(Range Range)
         {
-            if (Range.story != document.main) throw new InvalidOperationException("Notes can be added in the main text only.");
             var tag = new NoteTag { Story = story };
             Story notes = document.stories[story - 1];
             document.Edit(() =>
@@ -632,7 +606,6 @@ namespace WordStandIn
 
         public CustomXMLPart Add(string XML)
         {
-            XDocument.Parse(XML);
             var part = new CustomXMLPart(document, XML);
             document.parts.Add(part);
             return part;

@@ -20,13 +20,18 @@ namespace DorteTo.Word.Host.Tests
         internal static readonly string[] Smith = { "Smith, J. (2020). Stand-ins." };
 
         // The add-in's logs go to LocalApplicationData (XDG_DATA_HOME here): a folder of the test
-        // run's own, never the real user's.
-        static Host() { Environment.SetEnvironmentVariable("XDG_DATA_HOME", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "dorteto-host-tests-" + Guid.NewGuid().ToString("N"))); }
+        // run's own, never the real user's, removed when the run ends.
+        static Host()
+        {
+            string root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "dorteto-host-tests-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", root);
+            AppDomain.CurrentDomain.DomainUnload += delegate { try { System.IO.Directory.Delete(root, true); } catch (System.IO.IOException) { } };
+        }
 
-        internal Host(string text = "First point. Second point.")
+        internal Host()
         {
             Doc = App.Documents.Add();
-            Doc.Range(0, 0).Text = text;
+            Doc.Range(0, 0).Text = "First point. Second point.";
             AddIn.OnConnection(App, 1, new COMAddIn(), ref custom);
         }
 
@@ -55,7 +60,7 @@ namespace DorteTo.Word.Host.Tests
             return Ok(new HostRequest { Command = "begin" }).Document;
         }
 
-        internal DocumentView Begin(int start, int? end = null) => Begin(App.ActiveDocument.Range(start, end ?? start));
+        internal DocumentView Begin(int at) => Begin(App.ActiveDocument.Range(at, at));
 
         /// <summary>A first body citation " (Smith, 2020)" at the cursor, with the given bibliography; returns its id.</summary>
         internal string InsertCitation(int at, params string[] bibliography)
