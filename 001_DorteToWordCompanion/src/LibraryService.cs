@@ -34,11 +34,12 @@ internal sealed class LibraryService:IDisposable
  /// Holds library.lock with FileShare.None while the saved file is re-read, merged and replaced, so
  /// another writer can't interleave. Opening is retried every 100 ms; after the 30th failed retry
  /// the IOException propagates. Saved records are merged with pending ones by id, and pending wins,
- /// so edits elsewhere survive. The new file goes to a unique temp file first and is then moved
+ /// so edits elsewhere survive. Only the entries written leave pending, so one queued meanwhile waits
+ /// for the next save. The new file goes to a unique temp file first and is then moved
  /// over references.json. The finally block releases the lock and deletes any temp file left
  /// behind.
  /// </summary>
- private async Task SaveAsync(){Directory.CreateDirectory(folder);var temporary=Path.Combine(folder,"references-"+Guid.NewGuid().ToString("N")+".tmp");FileStream? fileLock=null;try{for(int attempt=0;;attempt++){try{fileLock=new FileStream(Path.Combine(folder,"library.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);break;}catch(IOException) when(attempt<30){await Task.Delay(100);}}var merged=new Dictionary<string,Dictionary<string,object?>>();if(File.Exists(libraryFile)){var imported=await engine.ImportAsync(await File.ReadAllTextAsync(libraryFile),".json");foreach(var data in imported.Records)merged[data["id"]!.ToString()!]=data;}foreach(var item in pending)merged[item.Key]=item.Value;await File.WriteAllTextAsync(temporary,System.Text.Json.JsonSerializer.Serialize(merged.Values,new JsonSerializerOptions{WriteIndented=true}));File.Move(temporary,libraryFile,overwrite:true);pending.Clear();}
+ private async Task SaveAsync(){Directory.CreateDirectory(folder);var temporary=Path.Combine(folder,"references-"+Guid.NewGuid().ToString("N")+".tmp");FileStream? fileLock=null;try{for(int attempt=0;;attempt++){try{fileLock=new FileStream(Path.Combine(folder,"library.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);break;}catch(IOException) when(attempt<30){await Task.Delay(100);}}var merged=new Dictionary<string,Dictionary<string,object?>>();if(File.Exists(libraryFile)){var imported=await engine.ImportAsync(await File.ReadAllTextAsync(libraryFile),".json");foreach(var data in imported.Records)merged[data["id"]!.ToString()!]=data;}var written=pending.ToList();foreach(var item in written)merged[item.Key]=item.Value;await File.WriteAllTextAsync(temporary,System.Text.Json.JsonSerializer.Serialize(merged.Values,new JsonSerializerOptions{WriteIndented=true}));File.Move(temporary,libraryFile,overwrite:true);foreach(var item in written)if(pending.GetValueOrDefault(item.Key)==item.Value)pending.Remove(item.Key);}
  finally{fileLock?.Dispose();if(File.Exists(temporary))File.Delete(temporary);}}
  public IReadOnlyList<ReferenceRecord> All=>records;
  public void Dispose()=>http.Dispose();

@@ -543,7 +543,7 @@ public partial class MainWindow
             if (Results.Count > 0) ResultsList.SelectedIndex = 0;
             if (!busy) ShowTabStatus();
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (token.IsCancellationRequested)
         {
             return;
         }

@@ -86,7 +86,7 @@ sealed class ReferenceReviewDialog : Window
             state.Text=differences.Count==0?"The available DOI metadata matches this source. Nothing was changed.":"Choose the fields to update. Only currently empty fields are preselected; existing values stay unchanged unless you select them.";
             applyButton.IsEnabled=differences.Any(item=>item.Selected);
         }
-        catch(OperationCanceledException){}
+        catch(OperationCanceledException) when(cancellation.IsCancellationRequested){}
         catch(Exception caught){if(!cancellation.IsCancellationRequested)state.Text="Lookup could not complete. "+caught.Message;}
         finally{loading=false;if(!cancellation.IsCancellationRequested){sources.IsEnabled=true;lookup.IsEnabled=true;}}
     }

@@ -13,8 +13,9 @@ internal static partial class ReferenceTools
     public static ReferenceRecord ForCitation(ReferenceRecord record, DocumentView view)
     {
         var doi = NormalizeDoi(record.Value("DOI"));
-        return DocumentRecords(view).FirstOrDefault(source =>
-            source.Id == record.Id || doi.Length > 0 && NormalizeDoi(source.Value("DOI")).Equals(doi, StringComparison.OrdinalIgnoreCase)) ?? record;
+        var sources = DocumentRecords(view);
+        return sources.FirstOrDefault(source => source.Id == record.Id) ?? sources.FirstOrDefault(source =>
+            doi.Length > 0 && NormalizeDoi(source.Value("DOI")).Equals(doi, StringComparison.OrdinalIgnoreCase)) ?? record;
     }
 
     /// <summary>

@@ -22,10 +22,10 @@ namespace DorteTo.Word.Host
             xml.LoadXml(serialized);
             foreach (System.Xml.XmlNode node in xml.SelectNodes(
                 "//*[local-name()='rsids' or local-name()='proofErr' or local-name()='proofState' or " +
-                "local-name()='lastRenderedPageBreak' or local-name()='zoom' or local-name()='view']"))
+                "local-name()='lastRenderedPageBreak' or local-name()='zoom' or local-name()='view']").Cast<System.Xml.XmlNode>().ToList())
                 node.ParentNode.RemoveChild(node);
             foreach (System.Xml.XmlNode node in xml.SelectNodes(
-                "//*[local-name()='settings' and namespace-uri()='http://schemas.openxmlformats.org/wordprocessingml/2006/main']/*[local-name()='docId']"))
+                "//*[local-name()='settings' and namespace-uri()='http://schemas.openxmlformats.org/wordprocessingml/2006/main']/*[local-name()='docId']").Cast<System.Xml.XmlNode>().ToList())
                 node.ParentNode.RemoveChild(node);
             // Attributes are walked from the last index down so RemoveAt does not shift ones not
             // yet checked.

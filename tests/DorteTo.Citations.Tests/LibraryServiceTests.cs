@@ -85,6 +85,34 @@ public class LibraryServiceTests
     }
 
     [Fact]
+    public async Task SavesThatOverlapAllReachTheFile()
+    {
+        using var engine = new EngineClient();
+        using var library = new LibraryService(engine);
+        var rounds = Enumerable.Range(0, 10).ToList();
+        var before = File.Exists(LibraryFile) ? await File.ReadAllTextAsync(LibraryFile) : "[]";
+        // One continuation runs at a time, as on the window's thread. A long note makes each
+        // library write take long enough for the second save, started 0-90 ms after the first,
+        // to queue its record meanwhile in some rounds.
+        await Task.Factory.StartNew(async () =>
+        {
+            await library.LoadAsync();
+            await library.SaveReferenceAsync(new() { Data = { ["id"] = "overlap-long", ["type"] = "book", ["title"] = "Long", ["note"] = new string('x', 4_000_000) } });
+            foreach (var round in rounds)
+            {
+                var first = library.SaveReferenceAsync(Record("overlap-a" + round, "First"));
+                await Task.Delay(10 * round);
+                await Task.WhenAll(first, library.SaveReferenceAsync(Record("overlap-b" + round, "Second")));
+            }
+        }, CancellationToken.None, TaskCreationOptions.None, new ConcurrentExclusiveSchedulerPair().ExclusiveScheduler).Unwrap();
+
+        var saved = await File.ReadAllTextAsync(LibraryFile);
+        // The long note leaves with the rest of this test's records.
+        await File.WriteAllTextAsync(LibraryFile, before);
+        Assert.All(rounds, round => Assert.Contains("\"overlap-b" + round + "\"", saved));
+    }
+
+    [Fact]
     public async Task SavingTakesAKnownDoiReplacesAKnownIdAndRefusesWhatTheEngineCannotUse()
     {
         using var engine = new EngineClient();
