@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Web.Script.Serialization;
 
 namespace DorteTo.Word.Host {
 internal sealed partial class DocumentController {

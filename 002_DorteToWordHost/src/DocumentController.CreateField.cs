@@ -1,12 +1,3 @@
-#nullable disable
-
-using Microsoft.Win32;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using Task = System.Threading.Tasks.Task;
-using TextBox = System.Windows.Forms.TextBox;
-
 namespace DorteTo.Word.Host
 {
     internal sealed partial class DocumentController

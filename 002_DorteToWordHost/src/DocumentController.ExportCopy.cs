@@ -1,10 +1,5 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
-using System.IO.Pipes;
-using System.Security.Cryptography;
-using System.Windows.Forms;
 
 namespace DorteTo.Word.Host
 {

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using WinForms = System.Windows.Forms;
 
 namespace DorteTo.Word.Host
 {

@@ -1,6 +1,4 @@
 using System;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace DorteTo.Word.Host {
     internal sealed partial class DocumentController {

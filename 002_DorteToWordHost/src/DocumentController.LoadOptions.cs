@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using System.Web.Script.Serialization;
 using System.Xml;
-using Microsoft.Win32;
 
 namespace DorteTo.Word.Host
 {

@@ -1,12 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using Microsoft.CSharp.RuntimeBinder;
 
 namespace DorteTo.Word.Host {
   internal sealed partial class DocumentController {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
 
 namespace DorteTo.Word.Host {
     internal sealed partial class DocumentController {

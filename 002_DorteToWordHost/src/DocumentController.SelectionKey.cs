@@ -1,7 +1,5 @@
 namespace DorteTo.Word.Host
 {
-    using System;
-    using System.Web.Script.Serialization;
     internal sealed partial class DocumentController
     {
         /// <summary>
