@@ -50,8 +50,7 @@ namespace DorteTo.Word.Host
                     changed = true;
                     var insertion = CreateField(
                         range,
-                        "ADDIN DORTETO.CITE.v2 " + FieldCodec.Encode(citation));
-                    changed = true;
+                        FieldCodec.CitationMarker + FieldCodec.Encode(citation));
                     existing.Add(citation.Id, new ManagedField { Field = insertion, Citation = citation, Story = range.StoryType });
                 }
 
@@ -84,7 +83,7 @@ namespace DorteTo.Word.Host
                     }
                     // The code is compared with spaces around it, as Word reports field code text,
                     // so an untouched field compares equal.
-                    var desiredCode = " ADDIN DORTETO.CITE.v2 " + FieldCodec.Encode(citation) + " ";
+                    var desiredCode = " " + FieldCodec.CitationMarker + FieldCodec.Encode(citation) + " ";
                     // Fields whose result text and code already match are left alone, so an
                     // unchanged citation adds nothing to the undo record.
                     bool fieldChanged = (string)entry.Field.Result.Text != rendered.Text ||
@@ -99,7 +98,6 @@ namespace DorteTo.Word.Host
                         entry.Field.Code.Text = desiredCode;
                         ApplyRuns(entry.Field.Result, rendered.Text, rendered.Runs, citation.BaseFormat);
                         entry.Field.Locked = true;
-                        changed = true;
                     }
                 }
 
@@ -148,7 +146,6 @@ namespace DorteTo.Word.Host
                 // second time.
                 application.UndoRecord.EndCustomRecord();
                 started = false;
-                dynamic selection = application.Selection;
                 if (!string.IsNullOrEmpty(request.EditId) &&
                     existing.ContainsKey(request.EditId) &&
                     desired.Contains(request.EditId))
@@ -173,7 +170,6 @@ namespace DorteTo.Word.Host
                     application.UndoRecord.EndCustomRecord();
                     started = false;
                 }
-                bool loaded = false;
                 // Undo runs only if something may have been written and the document fingerprint
                 // differs from the session's, so a failure before any edit leaves the undo stack
                 // untouched.
@@ -183,8 +179,7 @@ namespace DorteTo.Word.Host
                     // Because the custom record was closed just above, one undo step reverses the
                     // whole commit: insertion, deletions, rewrites and bibliography changes
                     // together.
-                    loaded = document.Undo(1);
-                    if (!loaded)
+                    if (!document.Undo(1))
                         throw new InvalidOperationException(
                             "Word could not undo a partial citation operation. " +
                             "Close without saving and restore the last saved version.");

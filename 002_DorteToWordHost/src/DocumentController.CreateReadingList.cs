@@ -35,12 +35,11 @@ namespace DorteTo.Word.Host
             // Schema version 1 is accepted on input but the new document is always saved as
             // version 2.
             request.Options.SchemaVersion = 2;
-            dynamic targetApplication = application;
             dynamic document = null;
 
             try
             {
-                document = targetApplication.Documents.Add();
+                document = application.Documents.Add();
                 bool bibliographyChanged = false;
                 UpdateBibliography(document, request.Plan, request.Options, ref bibliographyChanged);
                 // A new document starts with one empty paragraph, so when the bibliography adds
@@ -71,7 +70,7 @@ namespace DorteTo.Word.Host
                     // focus returns to the original document before rethrowing.
                     document.Close(0);
                 }
-                ((dynamic)session.Document).Activate();
+                session.Document.Activate();
                 throw;
             }
         }

@@ -25,7 +25,7 @@ namespace DorteTo.Word.Host
                             dynamic field = range.Fields.Item(i);
                             if (FieldCodec.IsOwned((string)field.Code.Text)) field.Unlink();
                         }
-                dynamic parts = copy.CustomXMLParts.SelectByNamespace("https://dorteto.app/word/document/v1");
+                dynamic parts = copy.CustomXMLParts.SelectByNamespace(FieldCodec.Namespace);
                 for(int i=parts.Count;i>=1;i--)parts.Item(i).Delete();
                 copy.SaveAs2(path, 12);
             }

@@ -37,7 +37,7 @@ namespace DorteTo.Word.Host
                 return inlineOptions;
             }
             dynamic parts = document.CustomXMLParts;
-            dynamic selected = parts.SelectByNamespace("https://dorteto.app/word/document/v1");
+            dynamic selected = parts.SelectByNamespace(FieldCodec.Namespace);
             if (selected.Count == 0)
             {
                 hasStoredOptions = false;

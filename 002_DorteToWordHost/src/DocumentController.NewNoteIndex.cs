@@ -8,7 +8,7 @@ namespace DorteTo.Word.Host
         /// </summary>
         private static int NewNoteIndex(dynamic document, dynamic target)
         {
-            int position = (int)EffectivePosition(document, target);
+            int position = EffectivePosition(document, target);
             int index = 1;
 
             foreach (dynamic existing in document.Footnotes)

@@ -12,11 +12,11 @@ namespace DorteTo.Word.Host
             // caller sees the defaults afterwards.
             if (options.Layout == null) options.Layout = new BibliographyLayout();
             if (options.BibliographySources == null) options.BibliographySources = new List<Dictionary<string, object>>();
-            var l = options.Layout;
+            var layout = options.Layout;
             // Zero is accepted for FontSize and LineSpacing; any other value must be at least 6
             // and 1 respectively. For SpaceAfter and HangingIndent, -1 is the only negative value
             // allowed. Control characters are rejected, so the heading stays on one line.
-            if (l.Heading == null || l.FontName == null || l.Heading.Length > 200 || l.FontName.Length > 100 || l.Heading.Any(Char.IsControl) || l.FontName.Any(Char.IsControl) || !Finite(l.FontSize, 0, 144) || (l.FontSize > 0 && l.FontSize < 6) || !Finite(l.LineSpacing, 0, 3) || (l.LineSpacing > 0 && l.LineSpacing < 1) || !Finite(l.SpaceAfter, -1, 144) || (l.SpaceAfter < 0 && l.SpaceAfter != -1) || !Finite(l.HangingIndent, -1, 144) || (l.HangingIndent < 0 && l.HangingIndent != -1))
+            if (layout.Heading == null || layout.FontName == null || layout.Heading.Length > 200 || layout.FontName.Length > 100 || layout.Heading.Any(Char.IsControl) || layout.FontName.Any(Char.IsControl) || !Finite(layout.FontSize, 0, 144) || (layout.FontSize > 0 && layout.FontSize < 6) || !Finite(layout.LineSpacing, 0, 3) || (layout.LineSpacing > 0 && layout.LineSpacing < 1) || !Finite(layout.SpaceAfter, -1, 144) || (layout.SpaceAfter < 0 && layout.SpaceAfter != -1) || !Finite(layout.HangingIndent, -1, 144) || (layout.HangingIndent < 0 && layout.HangingIndent != -1))
                 throw new InvalidOperationException("Check bibliography font, spacing and indentation. Use a single-line heading.");
             if (options.BibliographySources.Count > 10000) throw new InvalidOperationException("Use up to 10,000 bibliography-only references.");
             var ids = new HashSet<string>(); object id;
@@ -31,14 +31,14 @@ namespace DorteTo.Word.Host
             // Only body citations take a running number; notes show their NoteIndex instead. The
             // context is the first paragraph flattened to one line and capped at 180 characters:
             // 177 characters plus an ellipsis.
-            foreach (var field in fields) { string text = ((string)((dynamic)field.Field).Result.Paragraphs.First.Range.Text).Replace('\r', ' ').Replace('\n', ' ').Trim(); if (text.Length > 180) text = text.Substring(0, 177) + "…"; results.Add(new CitationOccurrence { Id = field.Citation.Id, Location = field.Story == 2 ? "Footnote · note " + field.Citation.NoteIndex : field.Story == 3 ? "Endnote · note " + field.Citation.NoteIndex : "Citation " + (++body), Context = text, SourceIds = field.Citation.Items.Select(item => item.Source["id"].ToString()).Distinct().ToList() }); }
+            foreach (var field in fields) { string text = ((string)field.Field.Result.Paragraphs.First.Range.Text).Replace('\r', ' ').Replace('\n', ' ').Trim(); if (text.Length > 180) text = text.Substring(0, 177) + "…"; results.Add(new CitationOccurrence { Id = field.Citation.Id, Location = field.Story == 2 ? "Footnote · note " + field.Citation.NoteIndex : field.Story == 3 ? "Endnote · note " + field.Citation.NoteIndex : "Citation " + (++body), Context = text, SourceIds = field.Citation.Items.Select(item => item.Source["id"].ToString()).Distinct().ToList() }); }
             return results;
         }
         HostResponse Navigate(EditSession session, string id) {
             // SingleOrDefault throws if two fields share the id.
             ManagedField field = session.Fields.SingleOrDefault(candidate => candidate.Citation.Id == id);
             if (field == null) throw new InvalidOperationException("That citation is no longer available. Reopen Document references.");
-            ((dynamic)session.Document).Activate(); ((dynamic)field.Field).Result.Select();
+            session.Document.Activate(); field.Field.Result.Select();
             // The old session is dropped before Begin, so Begin builds a fresh one after the
             // selection.
             sessions.Remove(session.View.SessionId);

@@ -15,7 +15,7 @@ namespace DorteTo.Word.Host {
                 )
             );
             dynamic parts = document.CustomXMLParts.SelectByNamespace(
-                "https://dorteto.app/word/document/v1"
+                FieldCodec.Namespace
             );
             if (parts.Count == 1) {
                 XmlDocument current = new XmlDocument {
@@ -32,7 +32,7 @@ namespace DorteTo.Word.Host {
             }
             int count = (int)parts.Count;
             document.CustomXMLParts.Add(
-                "<document xmlns=\"https://dorteto.app/word/document/v1\" " +
+                "<document xmlns=\"" + FieldCodec.Namespace + "\" " +
                     "requiresFields=\"" + (requiresFields ? "1" : "0") +
                     "\">" +
                     encoded + "</document>"

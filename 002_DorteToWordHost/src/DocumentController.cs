@@ -59,7 +59,7 @@ namespace DorteTo.Word.Host
             // The view goes through a serialize and deserialize round trip, so the caller gets a
             // separate copy rather than the session's own object.
             if (request.Command == "resume")
-                                return new HostResponse {
+                return new HostResponse {
                     Ok = true,
                     Document = FieldCodec.Json().Deserialize<DocumentView>(
                         FieldCodec.Json().Serialize(session.View))
