@@ -311,18 +311,18 @@ public partial class MainWindow
             }
             var plan = await engine.FormatAsync(citations, options);
             if (generation != previewGeneration || closing) return;
-            var document = new System.Windows.Documents.FlowDocument
+            var preview = new System.Windows.Documents.FlowDocument
             {
                 FontFamily = new System.Windows.Media.FontFamily(options.Layout.FontName.Length > 0 ? options.Layout.FontName : "Segoe UI"),
                 FontSize = options.Layout.FontSize > 0 ? options.Layout.FontSize * 4 / 3.0 : 14,
                 FontWeight = System.Windows.FontWeights.Normal,
                 PagePadding = new Thickness(8)
             };
-            var focusId = this.document!.EditingId.Length > 0 ? this.document.EditingId : this.document.NewCitationId;
+            var focusId = document!.EditingId.Length > 0 ? document.EditingId : document.NewCitationId;
             var rendered = plan.Citations.FirstOrDefault(item => item.Id == focusId) ?? plan.Citations.FirstOrDefault();
-            if (rendered is not null) document.Blocks.Add(PreviewParagraph(rendered.Runs, 10));
+            if (rendered is not null) preview.Blocks.Add(PreviewParagraph(rendered.Runs, 10));
             if (options.Layout.Heading.Length > 0)
-                document.Blocks.Add(new System.Windows.Documents.Paragraph(
+                preview.Blocks.Add(new System.Windows.Documents.Paragraph(
                     new System.Windows.Documents.Bold(new System.Windows.Documents.Run(options.Layout.Heading)))
                     { Margin = new Thickness(0, 8, 0, 7) });
             foreach (var entry in plan.Bibliography.Take(3))
@@ -332,10 +332,10 @@ public partial class MainWindow
                 paragraph.Margin = new Thickness(indent, 0, 0, paragraph.Margin.Bottom);
                 paragraph.TextIndent = -indent;
                 var spacing = options.Layout.LineSpacing > 0 ? options.Layout.LineSpacing : Math.Max(1, plan.LineSpacing);
-                paragraph.LineHeight = document.FontSize * spacing * 1.2;
-                document.Blocks.Add(paragraph);
+                paragraph.LineHeight = preview.FontSize * spacing * 1.2;
+                preview.Blocks.Add(paragraph);
             }
-            PreviewContent.Document = document;
+            PreviewContent.Document = preview;
             PreviewMessage.Text = (example ? "Example source" : HasCitationDraft ? "Your document and citation draft" : "Your document") +
                                   " · preview only" + (plan.Bibliography.Count > 3 ? $" · first 3 of {plan.Bibliography.Count} references" : "") +
                                   ". Word is unchanged.";
@@ -771,10 +771,10 @@ public partial class MainWindow
             {
                 DtdProcessing = System.Xml.DtdProcessing.Prohibit, XmlResolver = null
             });
-            var document = new System.Xml.XmlDocument { XmlResolver = null };
-            document.Load(reader);
-            var title = document.GetElementsByTagName("title")[0]?.InnerText;
-            if (document.GetElementsByTagName("citation").Count == 0)
+            var style = new System.Xml.XmlDocument { XmlResolver = null };
+            style.Load(reader);
+            var title = style.GetElementsByTagName("title")[0]?.InnerText;
+            if (style.GetElementsByTagName("citation").Count == 0)
                 throw new InvalidOperationException("Choose an independent CSL style with complete citation rules.");
             var id = "custom_" + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(xml)))[..20].ToLowerInvariant();
             await engine.FormatAsync(Array.Empty<Citation>(), new DocumentOptions { StyleId = id, StyleXml = xml });

@@ -94,7 +94,7 @@ internal sealed class ReferenceSelectionDialog : Window
     {
         if (scope.SelectedIndex < 0) return;
         // Records sharing an Id collapse to one choice, and the first one wins.
-        choices = scopes[scope.SelectedIndex].Records.GroupBy(Record => Record.Id).Select(group =>
+        choices = scopes[scope.SelectedIndex].Records.GroupBy(record => record.Id).Select(group =>
             new Choice(group.First())).ToList();
         // Every Choice starts included, so the running count starts at the full total.
         includedCount = choices.Count;
